@@ -330,6 +330,17 @@ public partial class AuthService
         return null;
     }
 
+    /// <summary>Lève le verrou d'une adresse : ses échecs ne comptent plus pour le blocage.</summary>
+    public void Debloquer(string email)
+    {
+        email = NormaliserEmail(email);
+        using var db = _contexte();
+        foreach (var c in db.Connexions.Where(c => c.Email == email && c.CompteBlocage
+                     && MotifsConnexion.Echecs.Contains(c.Motif)))
+            c.CompteBlocage = false;
+        db.SaveChanges();
+    }
+
     // ----- Internes -----------------------------------------------------------
 
     private DateTime? FinBlocage(GestionDbContext db, string email)

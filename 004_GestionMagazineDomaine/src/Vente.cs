@@ -38,4 +38,6 @@ public class Vente
     /// sale.
     /// </summary>
     public bool EstFacilite => TypeVente == TypesVente.Facilite;
+
+    public bool EnEchec => EchecDate != null;
 }
