@@ -130,4 +130,27 @@ public class CompteService
             .Select(c => c.Email).Distinct().ToList()
             .Select(e => (e, _auth.FinBlocage(e))).Where(x => x.Item2 != null).Select(x => (x.e, x.Item2!.Value)).ToList();
     }
+
+    /// <summary>
+    /// Le journal des connexions de la période, la plus récente d'abord. Le filtre vaut « tous »,
+    /// « reussies » ou « echecs » ; l'e-mail, s'il est saisi, garde les adresses qui le contiennent.
+    /// </summary>
+    public List<LigneConnexion> Journal(DateTime debut, DateTime fin, string filtre, string email)
+    {
+        using var db = _contexte();
+        // The period covers the end date in full, up to midnight of the next day.
+        var finJour = fin.Date.AddDays(1);
+        var q = db.Connexions.AsNoTracking().Where(c => c.CreeLe >= debut.Date && c.CreeLe < finJour);
+        if (filtre == "reussies") q = q.Where(c => c.Succes);
+        else if (filtre == "echecs") q = q.Where(c => !c.Succes);
+        var e = AuthService.NormaliserEmail(email);
+        if (e != "") q = q.Where(c => c.Email.Contains(e));
+        // An attempt on an unknown address has no account, so its user name stays empty.
+        return (from c in q
+                join u in db.Utilisateurs on c.UtilisateurId equals u.Id into comptes
+                from u in comptes.DefaultIfEmpty()
+                orderby c.CreeLe descending, c.Id descending
+                select new LigneConnexion(c.CreeLe, c.Email, u == null ? "" : u.Nom, c.Poste,
+                    c.Succes, c.Motif, c.CompteBlocage)).ToList();
+    }
 }

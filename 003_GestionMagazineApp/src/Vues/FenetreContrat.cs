@@ -20,7 +20,7 @@ public partial class FenetreContrat : Window
         InitializeComponent();
         _venteId = venteId;
 
-        _formulaire = new Formulaire(ZoneErreurs, new()
+        _formulaire = new Formulaire(ZoneErreurs, new Dictionary<string, Control>
         {
             ["Montant"] = ChampMontant, ["Date"] = ChampDate,
             ["Mode"] = ChampMode, ["Commentaire"] = ChampCommentaire,

@@ -17,7 +17,7 @@ public partial class FenetreDettesClient : Window
     {
         InitializeComponent();
         _clientId = clientId;
-        _formulaire = new Formulaire(ZoneErreurs, new()
+        _formulaire = new Formulaire(ZoneErreurs, new Dictionary<string, Control>
         {
             ["Montant"]=ChampMontant, ["Date"]=ChampDate, ["Mode"]=ChampMode, ["Vente"]=ChampVente, ["Commentaire"]=ChampCommentaire
         });

@@ -21,7 +21,7 @@ public partial class FenetreProduit : Window
         _id = id ?? 0;
         // Keys must match the field names the service returns in its errors, or those errors
         // cannot be placed on a field.
-        _formulaire = new Formulaire(ZoneErreurs, new()
+        _formulaire = new Formulaire(ZoneErreurs, new Dictionary<string, System.Windows.Controls.Control>
         {
             ["Nom"] = ChampNom, ["Reference"] = ChampReference, ["Unite"] = ChampUnite,
             ["PrixAchat"] = ChampPrixAchat, ["PrixVente"] = ChampPrixVente,

@@ -103,7 +103,7 @@ public partial class FenetreVente : Window
         }
         // A new instalment sale starts on the customer, because none is preselected. Otherwise
         // focus goes to product search.
-        Loaded += (_, _) => (EstFacilite && _id == 0 ? ChampClient : ChampRecherche).Focus();
+        Loaded += (_, _) => (EstFacilite && _id == 0 ? (Control)ChampClient : ChampRecherche).Focus();
     }
 
     private bool EstFacilite => _type == "facilite";

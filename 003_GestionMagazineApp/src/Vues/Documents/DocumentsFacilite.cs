@@ -92,7 +92,7 @@ public static class DocumentsFacilite
             ],
             v.Lignes.Select(l => new LigneGrille(
                 [l.Produit.Nom, l.Quantite.ToString(), ConstructeurDocument.Ltr(Nombres.Montant(l.PrixUnitaire)),
-                    ConstructeurDocument.Ltr(Nombres.Montant(l.Quantite * l.PrixUnitaire))])), entete: true));
+                    ConstructeurDocument.Ltr(Nombres.Montant(l.Quantite * l.PrixUnitaire))])), avecEntete: true));
 
         d.Section(d.T("article2"));
         // The pre-discount total is recomputed from the lines and shown only when a discount
@@ -182,12 +182,12 @@ public static class DocumentsFacilite
             [
                 new(d.T("numero"), 50),
                 new(d.T("dateEcheance")),
-                new(d.T("montant"), TextAlignment: TextAlignment.Right),
-                new(d.T("paye"), TextAlignment: TextAlignment.Right),
-                new(d.T("reste"), TextAlignment: TextAlignment.Right),
+                new(d.T("montant"), Alignement: TextAlignment.Right),
+                new(d.T("paye"), Alignement: TextAlignment.Right),
+                new(d.T("reste"), Alignement: TextAlignment.Right),
                 new(d.T("statut"), 110, TextAlignment.Center)
             ],
-            lignes, entete: true));
+            lignes, avecEntete: true));
         // Totals come from the contract's paid and remaining amounts, not from the table rows.
         var totaux = d.Valeurs(
             [
@@ -260,11 +260,11 @@ public static class DocumentsFacilite
                 [
                     new(d.T("numero"), 50),
                     new(d.T("dateEcheance")),
-                    new(d.T("montant"), TextAlignment: TextAlignment.Right),
-                    new(d.T("paye"), TextAlignment: TextAlignment.Right),
-                    new(d.T("reste"), TextAlignment: TextAlignment.Right)
+                    new(d.T("montant"), Alignement: TextAlignment.Right),
+                    new(d.T("paye"), Alignement: TextAlignment.Right),
+                    new(d.T("reste"), Alignement: TextAlignment.Right)
                 ],
-                lignes, entete: true);
+                lignes, avecEntete: true);
             tabl.Margin = new Thickness(0, 0, 0, 10);
             d.Ajouter(tabl);
             d.Paragraphe(d.T("relanceDemande"));

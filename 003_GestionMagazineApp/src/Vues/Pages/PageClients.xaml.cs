@@ -48,7 +48,7 @@ public partial class PageClients : UserControl
 
     private void Nouveau(object sender,RoutedEventArgs e)
     {
-        var fenetre=new FenetreClient{Owner=Window.GetWindow(this)};
+        var fenetre=new FenetreClient(null){Owner=Window.GetWindow(this)};
         // Only a dialog closed with true reloads; a cancelled one leaves the list untouched.
         if(fenetre.ShowDialog()==true){
             Actualiser();

@@ -37,7 +37,7 @@ public partial class PageProduits : UserControl
 
     private void Nouveau(object sender, RoutedEventArgs e)
     {
-        var fenetre = new FenetreProduit { Owner = Window.GetWindow(this) };
+        var fenetre = new FenetreProduit(null) { Owner = Window.GetWindow(this) };
         if (fenetre.ShowDialog() == true) Actualiser();
     }
 

@@ -1,4 +1,6 @@
 using System.IO;
+using System.Windows;
+using System.Windows.Controls;
 using System.Windows.Media;
 using GestionMagazine.App.Outils;
 using GestionMagazine.App.Services;
@@ -201,7 +203,7 @@ public partial class PageRapports : UserControl
         // types.
         _versements = Contexte.Rapports.VersementsAnnee(
             (int)(ChampAnnee.SelectedItem ?? DateTime.Today.Year),
-            (string)ChampTypeVersement.SelectedValue, avecNonSoldees: true);
+            (string)ChampTypeVersement.SelectedValue, faciliteSeulement: true);
         FiltrerVersements(this, null);
     }
 
@@ -228,7 +230,7 @@ public partial class PageRapports : UserControl
         string type = (string)ChampTypeVersement.SelectedValue ?? "";
         new FenetreDocument(Langue.Instance.Format("Rapports.annuelTitre", _versements.Annee),
                              code => DocumentsRapports.Versements(_versements, filtre, type, code, ccp),
-                             portrait: true)
+                             paysage: true)
         { Owner = Window.GetWindow(this) }.ShowDialog();
     }
 
@@ -236,7 +238,7 @@ public partial class PageRapports : UserControl
 
     private void FiltrerClients(object sender, TextChangedEventArgs e) =>
         ListeClients.ItemsSource = Contexte.Rapports.ClientsAvecVentes(FiltreClients.Text)
-            .Select(c => new ClientRapportVM(c.Id, c.Prenom, c.Nom, c.Ccp, c.Ventes))
+            .Select(c => new ClientRapportVM(c.Id, c.Nom, c.Tel, c.Ccp, c.Nb))
             .ToList();
 
     private void ClientChoisi(object sender, SelectionChangedEventArgs e)

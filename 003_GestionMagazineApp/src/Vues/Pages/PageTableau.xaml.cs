@@ -102,7 +102,7 @@ public partial class PageTableau : UserControl
                 var dernier = SauvegardeExterne.DernierEtat();
                 if (dernier == null)
                     lignes.Add(L("Tableau.AlerteDriveJamais"));
-                else if (!dernier.Value.Envoye
+                else if (!dernier.Value.Ok
                     || !DateTime.TryParse(dernier.Value.Date, System.Globalization.CultureInfo.InvariantCulture,
                         System.Globalization.DateTimeStyles.None, out var du)
                     || du < DateTime.Now.AddDays(-2))

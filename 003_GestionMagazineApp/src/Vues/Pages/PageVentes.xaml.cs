@@ -25,7 +25,7 @@ public partial class PageVentes
         // handler does the first real load.
         if (!IsLoaded) return;
         var liste = Services.Contexte.Ventes.Lister(Debut.SelectedDate, Fin.SelectedDate, Filtre.Text,
-            clientId: null, typeVente: "comptant");
+            clientId: null, type: "comptant");
         Liste.ItemsSource = liste;
         Compte.Text = Outils.Langue.Instance.Format("Ventes.Compte", liste.Count, Outils.Nombres.Montant(liste.Sum(v => v.MontantTotal)),
             Outils.Nombres.Montant(liste.Sum(v => v.MontantRestant)));
