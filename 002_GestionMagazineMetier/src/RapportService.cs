@@ -144,12 +144,12 @@ public class RapportService
         var ventesNet = liste.Select(v =>
         {
             var alloc = allocations[v.ClientId].Ventes.FirstOrDefault(x => x.Id == v.Id);
-            // If the allocation does not list the sale, its full amount counts both as effective
-            // and as still due.
-            var effective = alloc?.MontantEffectif ?? v.Montant;
-            var restant = alloc?.MontantRestant ?? v.Montant;
-            return new SyntheseVente(v.Id, v.Numero, v.DateVente, v.Client?.Nom ?? "?", v.TypeVente,
-                v.Montant, effective, restant, v.ClientId);
+            // If the allocation does not list the sale, nothing counts as paid and its full amount
+            // is still due.
+            var paye = alloc?.MontantPaye ?? 0m;
+            var restant = alloc?.MontantRestant ?? v.MontantTotal;
+            return new SyntheseVente(v.Id, v.Numero, v.DateVente, v.ClientId, v.Client?.Nom ?? "?", v.TypeVente,
+                v.NbTranches ?? 0, v.Lignes.Sum(l => l.Quantite), v.Remise, v.MontantTotal, paye, restant, v.EnEchec);
         }).OrderByDescending(v => v.DateVente).ThenByDescending(v => v.VenteId).ToList();
 
         var parProduit = liste.SelectMany(v => v.Lignes.Select(l => (VenteId: v.Id, l)))
@@ -297,7 +297,7 @@ public class RapportService
     /// rattachement quand il y en a une ; filtrés par client et par période.</summary>
     private List<VersementType> VersementsTypes(GestionDbContext db, int? clientId, DateTime? d = null, DateTime? f = null)
     {
-        var q = from p in db.PaiementsClients.AsNoTracking()
+        var q = from p in db.Paiements.AsNoTracking()
                 join c in db.Clients.AsNoTracking() on p.ClientId equals c.Id
                 join v in db.Ventes.AsNoTracking() on p.VenteId equals (int?)v.Id into vv
                 from v in vv.DefaultIfEmpty()
@@ -305,7 +305,14 @@ public class RapportService
                 {
                     p.Id, p.DatePaiement, p.Montant, p.Mode, p.Commentaire,
                     ClientId = c.Id, c.Nom, c.Prenom, p.VenteId, VenteNumero = v.Numero, v.TypeVente,
-                    DateVente = (DateTime?)v.DateVente, Apport = (decimal?)v.Apport, p.Importe, p.Fichier, p.Utilisateur,
+                    DateVente = (DateTime?)v.DateVente, Apport = (decimal?)v.Apport,
+                    // A payment is imported when a line of a postal import points at it.
+                    Importe = db.ImportsPostauxLignes.Any(l => l.PaiementId == p.Id),
+                    Fichier = (from l in db.ImportsPostauxLignes
+                               join i in db.ImportsPostaux on l.ImportId equals i.Id
+                               where l.PaiementId == p.Id
+                               select i.NomFichier).FirstOrDefault(),
+                    Utilisateur = db.Utilisateurs.Where(u => u.Id == p.UtilisateurId).Select(u => u.Nom).FirstOrDefault() ?? "",
                 };
         if (clientId is int cid) q = q.Where(x => x.ClientId == cid);
         if (d is { } a) q = q.Where(x => x.DatePaiement >= a.Date);
