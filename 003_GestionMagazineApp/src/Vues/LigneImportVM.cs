@@ -29,6 +29,14 @@ public partial class LigneImportVM : ObservableObject
     /// <summary>Vrai si cette ligne peut être cochée.</summary>
     public bool Activable { get; }
 
+    public LigneImportVM(LigneAnalysee a)
+    {
+        A = a;
+        Options = a.Options.Select(o => new OptionImportVM(o.VenteId, o.Libelle)).ToList();
+        // Seules les lignes payées et pas encore importées se cochent.
+        Activable = a.Importable;
+    }
+
     /// <summary>
     /// Frozen brushes can be shared across all rows and read from any thread.
     /// </summary>
