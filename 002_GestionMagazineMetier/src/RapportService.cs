@@ -306,8 +306,8 @@ public class RapportService
                     p.Id, p.DatePaiement, p.Montant, p.Mode, p.Commentaire,
                     ClientId = c.Id, c.Nom, c.Prenom, p.VenteId, VenteNumero = v.Numero, v.TypeVente,
                     DateVente = (DateTime?)v.DateVente, Apport = (decimal?)v.Apport,
-                    // A payment is imported when a line of a postal import points at it.
-                    Importe = db.ImportsPostauxLignes.Any(l => l.PaiementId == p.Id),
+                    // A payment is imported when a line of a postal import points at it: Fichier is
+                    // that import's file name, null for any other payment.
                     Fichier = (from l in db.ImportsPostauxLignes
                                join i in db.ImportsPostaux on l.ImportId equals i.Id
                                where l.PaiementId == p.Id
@@ -323,7 +323,7 @@ public class RapportService
             var apportVente = p.TypeVente == "facilite" && p.DateVente?.Date == p.DatePaiement.Date
                 && Math.Abs(p.Montant - (p.Apport ?? -1m)) < 0.005m;
             // An imported payment stays "import" even when it also matches the deposit rule.
-            var type = p.Importe ? "import" : apportVente ? "apport" : "manuel";
+            var type = p.Fichier != null ? "import" : apportVente ? "apport" : "manuel";
             return new VersementType(p.Id, p.DatePaiement, p.Montant, p.Mode, p.Commentaire, type,
                 p.ClientId, (p.Nom + " " + p.Prenom).Trim(), p.VenteId, p.VenteNumero, p.Fichier, p.Utilisateur);
         }).ToList();
