@@ -18,8 +18,8 @@ public record LignePostale(int Index, int Ligne, string Creancier, DateTime Date
 /// <summary>Ligne du fichier qui n'a pu être lue : son numéro et ce qui n'allait pas.</summary>
 public record LigneIllisible(int Index, string Raison);
 
-/// <summary>Un contrat ouvert du client, proposé pour y affecter une ligne payée.</summary>
-public record OptionImport(int VenteId, decimal Reste, string Libelle);
+/// <summary>Un contrat ouvert du client, proposé pour y affecter une ligne payée ; <c>Dossier</c> : son dossier CCP.</summary>
+public record OptionImport(int VenteId, decimal Reste, string Libelle, string? Dossier);
 
 /// <summary>
 /// Une opération analysée. <c>Statut</c> : "" | doublon (déjà importée) | inconnu (client non

@@ -125,7 +125,7 @@ public class ImportPostalService
         return new LigneAnalysee(l, section, statut, motifs, true, sansClient, bloqueDossier, client is not null, score,
             sansClient ? null : client!.Id,
             siens.Where(c => c.Actif).Select(c => new OptionImport(c.Id, c.Reste,
-                c.Numero + (c.DossierCcp is null ? "" : " / " + c.DossierCcp) + " — " + c.Reste.ToString("N2"))).ToList());
+                c.Numero + (c.DossierCcp is null ? "" : " / " + c.DossierCcp) + " — " + c.Reste.ToString("N2"), c.DossierCcp)).ToList());
     }
 
     /// <summary>Part, en %, des mots du nom du client (latin ou arabe) retrouvés dans le nom du relevé.</summary>

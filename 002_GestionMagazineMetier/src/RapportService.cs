@@ -312,7 +312,7 @@ public class RapportService
                                join i in db.ImportsPostaux on l.ImportId equals i.Id
                                where l.PaiementId == p.Id
                                select i.NomFichier).FirstOrDefault(),
-                    Utilisateur = db.Utilisateurs.Where(u => u.Id == p.UtilisateurId).Select(u => u.Nom).FirstOrDefault() ?? "",
+                    Utilisateur = db.Utilisateurs.Where(u => u.Id == p.UtilisateurId).Select(u => u.Nom).FirstOrDefault(),
                 };
         if (clientId is int cid) q = q.Where(x => x.ClientId == cid);
         if (d is { } a) q = q.Where(x => x.DatePaiement >= a.Date);

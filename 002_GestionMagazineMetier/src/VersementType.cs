@@ -9,4 +9,4 @@ namespace GestionMagazine.Metier;
 /// </summary>
 public record VersementType(int Id, DateTime Date, decimal Montant, string Mode, string? Commentaire,
     string Type, int ClientId, string Client, int? VenteId, string? VenteNumero,
-    string? Fichier, string Utilisateur);
+    string? Fichier, string? Utilisateur);

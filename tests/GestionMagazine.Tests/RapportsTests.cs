@@ -55,7 +55,7 @@ public class RapportsTests : Base
         Assert.Equal(2, releve.Ventes.Count);
         Assert.Equal(("solde", "comptant"), (releve.Ventes[0].Statut, releve.Ventes[0].TypeVente));
         var import = releve.Versements.Single(v => v.Type == "import");
-        Assert.Equal(("releve.txt", ""), (import.Fichier, import.Utilisateur));
+        Assert.Equal(("releve.txt", null), (import.Fichier, import.Utilisateur));
         Assert.Equal(20m, releve.Allocation.SoldeDu);
         Assert.Null(rapports.Releve(0));
     }

@@ -35,6 +35,8 @@ public partial class LigneImportVM : ObservableObject
         Options = a.Options.Select(o => new OptionImportVM(o.VenteId, o.Libelle)).ToList();
         // Seules les lignes payées et pas encore importées se cochent.
         Activable = a.Importable;
+        // Le contrat que nomme le dossier du relevé, choisi sans cocher la ligne.
+        _venteChoisie = a.Options.FirstOrDefault(o => o.Dossier == a.L.Dossier)?.VenteId;
     }
 
     /// <summary>
