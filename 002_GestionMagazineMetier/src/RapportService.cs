@@ -209,8 +209,8 @@ public class RapportService
     public RapportVersementsAnnee VersementsAnnee(int annee, string? type = null, bool faciliteSeulement = false)
     {
         using var db = contexte();
-        // The year runs from 1 January to 31 December inclusive. The date filters compare against
-        // whole dates.
+        // The year runs from 1 January to 31 December inclusive. The end bound takes the whole of
+        // its last day.
         var versements = VersementsTypes(db, null, new DateTime(annee, 1, 1), new DateTime(annee, 12, 31));
         if (faciliteSeulement)
         {
@@ -316,7 +316,7 @@ public class RapportService
                 };
         if (clientId is int cid) q = q.Where(x => x.ClientId == cid);
         if (d is { } a) q = q.Where(x => x.DatePaiement >= a.Date);
-        if (f is { } b) q = q.Where(x => x.DatePaiement <= b.Date);
+        if (f is { } b) q = q.Where(x => x.DatePaiement < b.Date.AddDays(1));
         return q.ToList().Select(p =>
         {
             // Versement du même jour qu'une vente à facilité et égal à son apport (à 0,005 près) : c'est l'apport.

@@ -58,6 +58,14 @@ public class RapportsTests : Base
         Assert.Equal(("releve.txt", null), (import.Fichier, import.Utilisateur));
         Assert.Equal(20m, releve.Allocation.SoldeDu);
         Assert.Null(rapports.Releve(0));
+
+        // A payment with a time of day on 31 December still counts in its year.
+        using (var db = Ctx())
+        {
+            db.Paiements.Add(new Paiement { ClientId = _client, Montant = 5, DatePaiement = new DateTime(Auj.Year - 1, 12, 31, 15, 0, 0) });
+            db.SaveChanges();
+        }
+        Assert.Equal(5m, rapports.VersementsAnnee(Auj.Year - 1).Total);
     }
 
     [Fact]
