@@ -34,7 +34,7 @@ public sealed class Formulaire(TextBlock zoneErreurs, IReadOnlyDictionary<string
         var lignes = new List<string>();
         foreach (ErreurChamp e in erreurs)
         {
-            lignes.Add("• " + Langue.Instance.Format(e.Cle, e.Arguments));
+            lignes.Add("• " + Langue.Instance.Traduire(e));
             // An error whose field is not in the dictionary is still listed, but no field is
             // outlined.
             if (champs.TryGetValue(e.Champ, out Control c))

@@ -133,6 +133,7 @@ public static class RechercheListe
         // l'écran reste ouvert
         if (e.Key == Key.Escape)
         {
+            e.Handled = true;
             RetirerFiltre(c);
             c.IsDropDownOpen = false;
             tb?.Focus();

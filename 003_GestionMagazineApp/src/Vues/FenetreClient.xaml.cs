@@ -44,7 +44,7 @@ public partial class FenetreClient : Window
         {
             // Editing an id that no longer exists throws from the constructor, so the window is
             // never shown.
-            var client = Contexte.Clients.Obtenir(_id) ?? throw new InvalidOperationException("Erreur.Introuvable");
+            var client = Contexte.Clients.Obtenir(_id) ?? throw new InvalidOperationException(Langue.Instance["Erreur.Introuvable"]);
             ChampNom.Text = client.Nom;
             // Optional fields may be null in storage; an empty string is shown for them instead.
             ChampPrenom.Text = client.Prenom ?? "";

@@ -232,8 +232,8 @@ public partial class FenetreDocument : Window
         // element cannot have two parents; it also keeps the preview's layout untouched.
         var visuelle = _fabrique(_code);                   // une occurrence propre à la préparation
         // Height is unconstrained so DesiredSize gives the full natural height of the document;
-        // the width stays fixed when the element sets one.
-        visuelle.Measure(new Size(visuelle.Width, double.PositiveInfinity));
+        // the width stays fixed when the element sets one, and is free when it sets none.
+        visuelle.Measure(new Size(double.IsNaN(visuelle.Width) ? double.PositiveInfinity : visuelle.Width, double.PositiveInfinity));
         // Without an explicit Width, the measured width is used; with one, the fixed width is kept
         // even if the content asks for less.
         double largeur = double.IsNaN(visuelle.Width) ? visuelle.DesiredSize.Width : visuelle.Width;

@@ -42,7 +42,8 @@ public partial class FenetrePrincipale : Window
         Ouvrir(Droits.EcransDe(Contexte.Utilisateur).First());
 
         // Le titre de la page suit le changement de langue.
-        Langue.Instance.PropertyChanged += (_, _) => TitrePage.Text = Langue.Instance[_cleTitre];
+        // The weak handler lets a closed window be collected after a logout.
+        System.ComponentModel.PropertyChangedEventManager.AddHandler(Langue.Instance, (_, _) => TitrePage.Text = Langue.Instance[_cleTitre], "");
 
         // The timer is stopped first so no tick can run during or after FermerSession, which sets
         // the user to null.

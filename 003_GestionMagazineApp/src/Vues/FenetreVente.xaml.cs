@@ -189,7 +189,7 @@ public partial class FenetreVente : Window
     private void ChargerClients(int? selection = null)
     {
         int? choisi = selection ?? ChampClient.SelectedValue as int?;
-        ChampClient.ItemsSource = Contexte.Clients.Lister().Select(c => new ChoixClient(
+        ChampClient.ItemsSource = Contexte.Clients.Lister().Where(c => !(EstFacilite && c.Passage)).Select(c => new ChoixClient(
             c.Id, c.Passage ? Langue.Instance["Ventes.ClientPassage"] : c.NomComplet + (string.IsNullOrEmpty(c.Telephone) ? "" : " — " + c.Telephone), c.Passage)).ToList();
         // After a customer is created, the new id is selected. Otherwise the previous choice is
         // kept.

@@ -36,9 +36,10 @@ public partial class LigneAchatVM : ObservableObject
     private string _frais = "0";
 
     /// <summary>
-    /// The sale price is absent from the subtotal, so no subtotal notification is attached here.
+    /// The sale price is absent from the subtotal, but an unreadable one shows the subtotal as 0,
+    /// so each change refreshes SousTotalTexte too.
     /// </summary>
-    [ObservableProperty]
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(SousTotalTexte))]
     private string _prixVente = "0";
 
     /// <summary>Vrai si les quatre champs sont valides ; renseigne la saisie utilisable par le métier.</summary>
