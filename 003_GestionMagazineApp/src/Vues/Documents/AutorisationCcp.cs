@@ -174,8 +174,9 @@ public static class AutorisationCcp
         // The amount is rounded to two decimals, then splits into whole units and a two-digit
         // fraction. For example, 1234.567 gives 1234 and "57", 12.996 gives 13 and "00". Zero or
         // less leaves both groups blank.
-        var montant = (long)Math.Floor(Math.Round(v.Montant, 2));
-        var daaMillimes = ((Math.Round(v.Montant, 2) - montant) * 100).ToString("00");
+        var arrondi = Math.Round(v.Montant, 2);
+        var montant = (long)Math.Floor(arrondi);
+        var daaMillimes = ((arrondi - montant) * 100).ToString("00");
         var dd = Date(v.Debut);
         var ff = Date(v.Fin);
         // The name uses 12 to 26 boxes. A 25-character name gives 25 boxes of 4 mm each (100/25)
