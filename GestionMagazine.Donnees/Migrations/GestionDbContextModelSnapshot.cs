@@ -3,19 +3,16 @@ using System;
 using GestionMagazine.Donnees;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Infrastructure;
-using Microsoft.EntityFrameworkCore.Migrations;
 using Microsoft.EntityFrameworkCore.Storage.ValueConversion;
 
 #nullable disable
 
-namespace GestionMagazine.Donnees.src.Migrations
+namespace GestionMagazine.Donnees.Migrations
 {
     [DbContext(typeof(GestionDbContext))]
-    [Migration("20261213182325_Initiale")]
-    partial class Initiale
+    partial class GestionDbContextModelSnapshot : ModelSnapshot
     {
-        /// <inheritdoc />
-        protected override void BuildTargetModel(ModelBuilder modelBuilder)
+        protected override void BuildModel(ModelBuilder modelBuilder)
         {
 #pragma warning disable 612, 618
             modelBuilder.HasAnnotation("ProductVersion", "10.0.15");

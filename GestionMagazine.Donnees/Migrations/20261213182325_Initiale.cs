@@ -3,7 +3,7 @@ using Microsoft.EntityFrameworkCore.Migrations;
 
 #nullable disable
 
-namespace GestionMagazine.Donnees.src.Migrations
+namespace GestionMagazine.Donnees.Migrations
 {
     /// <inheritdoc />
     public partial class Initiale : Migration
