@@ -9,7 +9,7 @@ public class LanguesTests
 {
     private static Dictionary<string, string> Lire(string code, [CallerFilePath] string ici = "")
         => JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(
-            Path.Combine(Path.GetDirectoryName(ici)!, "..", "..", "003_GestionMagazineApp", "src", "Langues", code + ".json")))!;
+            Path.Combine(Path.GetDirectoryName(ici)!, "..", "..", "GestionMagazine.App", "Langues", code + ".json")))!;
 
     private static string Marques(string texte)
         => string.Join(",", Regex.Matches(texte, @"\{(\d+)").Select(m => m.Groups[1].Value).Distinct().Order());
