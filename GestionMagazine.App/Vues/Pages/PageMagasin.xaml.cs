@@ -10,7 +10,7 @@ using Microsoft.Win32;
 
 namespace GestionMagazine.App.Vues.Pages;
 
-/// <summary>Onglet « Magasin » des paramètres : identité, logo, CCP (US 68, US 63).</summary>
+/// <summary>Onglet « Magasin » des paramètres : identité, logo, CCP.</summary>
 public partial class PageMagasin : UserControl
 {
     // Taille maximale d'un logo embarqué en base de données.
@@ -129,7 +129,7 @@ public partial class PageMagasin : UserControl
         ZoneErreurs.Visibility = System.Windows.Visibility.Collapsed;
         Message.Visibility = System.Windows.Visibility.Collapsed;
 
-        // US 63 : le numéro de compte et sa clé ne contiennent que des chiffres.
+        // Le numéro de compte et sa clé ne contiennent que des chiffres.
         string creancier = ChampCreancier.Text.Trim();
         string cle = ChampCle.Text.Trim();
         // An empty number or key passes, since All is true on an empty string, and is then stored

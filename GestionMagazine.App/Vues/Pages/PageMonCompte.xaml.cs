@@ -5,7 +5,7 @@ using System.Windows.Controls;
 
 namespace GestionMagazine.App.Vues.Pages;
 
-/// <summary>US 66 – Changer son mot de passe, directement dans l'application.</summary>
+/// <summary>Changer son mot de passe, directement dans l'application.</summary>
 public partial class PageMonCompte : UserControl
 {
     public PageMonCompte()

@@ -4,7 +4,7 @@ using System.Windows.Controls;
 
 namespace GestionMagazine.App.Vues.Pages;
 
-/// <summary>Onglets de paramétrage (US 68, 61)</summary>
+/// <summary>Onglets de paramétrage</summary>
 public class PageParametres : UserControl
 {
     public PageParametres()
@@ -17,7 +17,7 @@ public class PageParametres : UserControl
             BorderThickness = new Thickness(0),
             Padding = new Thickness(0, 12, 0, 0)
         };
-        // Magasin : les informations et l'apparence de vos documents (US 68, US 63).
+        // Magasin : les informations et l'apparence de vos documents.
         onglets.Items.Add(Onglet("Menu.Magasin", new PageMagasin()));
         // Email et licence : réservés à l'administrateur.
         if (Services.Contexte.Utilisateur is { Role: "admin" })
@@ -33,7 +33,7 @@ public class PageParametres : UserControl
         // The header is a bound TextBlock rather than a fixed string so it is retranslated when
         // the language changes without rebuilding the tabs.
         TextBlock entete = new();
-        // Libellé traduit : il suit le changement de langue de l'interface (US 65).
+        // Libellé traduit : il suit le changement de langue de l'interface.
         entete.SetBinding(TextBlock.TextProperty,
             new System.Windows.Data.Binding($"[{cle}]")
             {

@@ -9,7 +9,7 @@ using System.Windows.Controls;
 
 namespace GestionMagazine.App.Vues.Pages;
 
-/// <summary>US 6 – Consulter la liste des produits.</summary>
+/// <summary>Consulter la liste des produits.</summary>
 public partial class PageProduits : UserControl
 {
     public PageProduits()
