@@ -48,10 +48,9 @@ public partial class PageConnexions : UserControl
     {
         InitializeComponent();
 
-        // The two 10s fill the placeholders of the help text and are not read from the lockout
-        // rules.
+        // The help text states the lockout rules: the number of failures and the lock duration.
         AideBlocage.Text = Langue.Instance.Format(
-            "Comptes.connexions.aidePc", 10, 10);
+            "Comptes.connexions.aidePc", AuthService.MaxEchecs, AuthService.DureeMinutes);
 
         // Opens on the last 30 days including today; the same range is used when a date picker is
         // cleared.
