@@ -74,7 +74,7 @@ public partial class PageVentes
         if (!resultat.Ok)
         {
             Services.Messages.Erreur(string.Join("\n",
-                resultat.Erreurs.Select(x => Outils.Langue.Instance.Format(x.Cle, (object[])x.Arguments))));
+                resultat.Erreurs.Select(x => Outils.Langue.Instance.Format(x.Cle, x.Arguments))));
             return;
         }
         Actualiser();
