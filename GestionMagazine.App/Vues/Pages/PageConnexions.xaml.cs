@@ -72,7 +72,7 @@ public partial class PageConnexions : UserControl
         // on another day reads the same.
         var bloques = Contexte.Comptes.BloquesActuels()
             .Select(b => new LigneBloque(
-                b.Item1, Langue.Instance.Format("Comptes.bloqueJusqua", b.Item2.ToString("HH:mm"))))
+                b.Email, Langue.Instance.Format("Comptes.bloqueJusqua", b.BloqueJusqua.ToString("HH:mm"))))
             .ToList();
         Bloques.ItemsSource = bloques;
         AucunBloque.Visibility = bloques.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
