@@ -114,16 +114,16 @@ public partial class PageComptes : UserControl
             // one per sub-right it contains.
             var cases = cible.Count > 0 ? cible : [ecran];
 
-            foreach (var cet in cases)
+            foreach (var droit in cases)
             {
                 var case_ = new CheckBox
                 {
-                    Content = Langue.Instance[cet.CleTexte],
+                    Content = Langue.Instance[droit.CleTexte],
                     Margin = new Thickness(8, 2, 0, 2)
                 };
                 // Keyed by screen key, so a key met twice keeps only the last box in the
                 // dictionary while both boxes stay on screen.
-                _cases[cet.Cle] = case_;
+                _cases[droit.Cle] = case_;
                 Ecrans.Children.Add(case_);
             }
         }
