@@ -6,7 +6,6 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Data;
 using System.Windows.Input;
 using System.Windows.Media;
-using DomaineUnicodeCategory = System.Globalization.UnicodeCategory;
 
 namespace GestionMagazine.App.Outils;
 
@@ -88,7 +87,7 @@ public static class RechercheListe
         string d = s.ToLowerInvariant().Normalize(System.Text.NormalizationForm.FormD);
         var b = new System.Text.StringBuilder(d.Length);
         foreach (char ch in d)
-            if (System.Globalization.CharUnicodeInfo.GetUnicodeCategory(ch) != DomaineUnicodeCategory.NonSpacingMark)
+            if (System.Globalization.CharUnicodeInfo.GetUnicodeCategory(ch) != System.Globalization.UnicodeCategory.NonSpacingMark)
                 b.Append(ch);
         // Recompose what remains so both sides of Contains compare in the same form.
         return b.ToString().Normalize(System.Text.NormalizationForm.FormC);
