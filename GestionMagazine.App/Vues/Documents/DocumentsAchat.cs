@@ -5,7 +5,6 @@ using System.Windows.Controls;
 using GestionMagazine.App.Outils;
 using GestionMagazine.App.Services;
 using GestionMagazine.Domaine;
-using TC = System.Windows.TextAlignment;
 
 namespace GestionMagazine.App.Vues.Documents;
 
@@ -40,13 +39,13 @@ public static class DocumentsAchat
         // The name column has width 0 while the others are fixed.
         b.Ajouter(b.Grille(new[]
         {
-            new ColonneGrille(b.Ui("Produits.Nom"), 0, TC.Left),
-            new ColonneGrille(b.Ui("Produits.Reference"), 80, TC.Left),
-            new ColonneGrille(b.Ui("Achats.Quantite"), 68, TC.Center),
-            new ColonneGrille(b.Ui("Achats.PrixUnitaire"), 90, TC.Right),
-            new ColonneGrille(b.Ui("Achats.Frais"), 75, TC.Right),
-            new ColonneGrille(b.Ui("Produits.PrixVente"), 90, TC.Right),
-            new ColonneGrille(b.Ui("Achats.SousTotal"), 100, TC.Right),
+            new ColonneGrille(b.Ui("Produits.Nom"), 0, TextAlignment.Left),
+            new ColonneGrille(b.Ui("Produits.Reference"), 80, TextAlignment.Left),
+            new ColonneGrille(b.Ui("Achats.Quantite"), 68, TextAlignment.Center),
+            new ColonneGrille(b.Ui("Achats.PrixUnitaire"), 90, TextAlignment.Right),
+            new ColonneGrille(b.Ui("Achats.Frais"), 75, TextAlignment.Right),
+            new ColonneGrille(b.Ui("Produits.PrixVente"), 90, TextAlignment.Right),
+            new ColonneGrille(b.Ui("Achats.SousTotal"), 100, TextAlignment.Right),
         }, lignes, true));
 
         // The overall amount is repeated below the grid, right-aligned under the amount columns.
