@@ -32,7 +32,7 @@ public partial class FenetreConnexion : Window
         if (_choixEnCours) return;
         // At most 8 suggestions are requested for the text typed so far.
         var suggestions = Contexte.Comptes.SuggestionsConnexion(ChampEmail.Text, 8)
-            .Select(c => new CompteSuggere(c.Item1, c.Item2))
+            .Select(c => new CompteSuggere(c.Nom, c.Email))
             .ToList();
 
         // Une adresse déjà entièrement saisie n'a pas besoin d'être proposée à nouveau.
