@@ -54,7 +54,7 @@ public partial class FenetreMotDePasseOublie : Window
                     return (l.Format("Auth.emailSujet", l["App.Nom"]), corps);
                 }));
             if (erreur != null) { Erreur(Langue.Instance[erreur]); return; }
-            TexteEnvoye.Text = Langue.Instance.Format("Auth.codeEnvoye", 30);
+            TexteEnvoye.Text = Langue.Instance.Format("Auth.codeEnvoye", Metier.AuthService.ValiditeCodeMinutes);
             Etape1.Visibility = Visibility.Collapsed;
             Etape2.Visibility = Visibility.Visible;
             ChampCode.Focus();
