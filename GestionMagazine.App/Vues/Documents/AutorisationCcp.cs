@@ -176,7 +176,7 @@ public static class AutorisationCcp
         // less leaves both groups blank.
         var arrondi = Math.Round(v.Montant, 2);
         var montant = (long)Math.Floor(arrondi);
-        var daaMillimes = ((arrondi - montant) * 100).ToString("00");
+        var centimes = ((arrondi - montant) * 100).ToString("00");
         var dd = Date(v.Debut);
         var ff = Date(v.Fin);
         // The name uses 12 to 26 boxes. A 25-character name gives 25 boxes of 4 mm each (100/25)
@@ -197,7 +197,7 @@ public static class AutorisationCcp
         // truncates the amount.
         volet.Children.Add(Champ("MONTANT A PRELEVER",
             Cases(montant > 0 ? $"{montant}" : "", Math.Max(7, $"{montant}".Length), Bleu, true),
-            Sep(","), Cases(montant > 0 ? daaMillimes : "", 2, Bleu), Sep("DA")));
+            Sep(","), Cases(montant > 0 ? centimes : "", 2, Bleu), Sep("DA")));
         volet.Children.Add(Champ("NOMBRE ECHEANCES",
             Cases(v.NbEcheances > 0 ? $"{v.NbEcheances:00}" : "", 2, Bleu), Sep("FOIS")));
     }
