@@ -200,14 +200,14 @@ public static class DocumentsRapports
                 Ligne(d, "Facture.Reste", r.Reste, true),
             }, 0.6); gV.Width = 420; gV.HorizontalAlignment = HorizontalAlignment.Left; gV.Margin = new Thickness(0, 0, 0, 12);
         d.Ajouter(gV);
-        var total = r.ParVente.Select(v => new LigneGrille(new[]
+        var lignesVentes = r.ParVente.Select(v => new LigneGrille(new[]
         {
                 v.Numero, v.DateVente.ToString("dd/MM/yyyy"), d.Auto(v.Client),
                 typeTexte(v), ConstructeurDocument.Ltr(v.Quantite.ToString()), M(v.Total), M(v.Paye), M(v.Reste),
             })).ToList();
         // The total row takes quantity and amounts from r itself, not by summing ParVente, so it
         // stays correct only if r's totals agree with its rows.
-        total.Add(new LigneGrille(new[] { d.Ui("Rapports.Total"), "", "", "", ConstructeurDocument.Ltr(r.Quantite.ToString()), M(r.Total), M(r.Paye), M(r.Reste) }, true));
+        lignesVentes.Add(new LigneGrille(new[] { d.Ui("Rapports.Total"), "", "", "", ConstructeurDocument.Ltr(r.Quantite.ToString()), M(r.Total), M(r.Paye), M(r.Reste) }, true));
         d.Ajouter(d.Grille(new List<ColonneGrille>
         {
                 new(d.Ui("Rapports.vente"), 100, TextAlignment.Left), new(d.Ui("App.Date"), 82, TextAlignment.Center),
@@ -215,7 +215,7 @@ public static class DocumentsRapports
                 new(d.Ui("Achats.Quantite"), 62, TextAlignment.Center),
                 new(d.Ui("Ventes.Total"), 85, TextAlignment.Right), new(d.Ui("Facture.Paye"), 85, TextAlignment.Right),
                 new(d.Ui("Facture.Reste"), 85, TextAlignment.Right),
-            }, total, true));
+            }, lignesVentes, true));
 
         // A product filter, when given, is shown after the section title in guillemets.
         d.Section(d.Ui("Rapports.ParProduit") + (filtreProduit == null ? "" : "  —  « " + d.Auto(filtreProduit) + " »"));
