@@ -132,7 +132,6 @@ public partial class FenetrePrincipale : Window
             Messages.Erreur(Langue.Instance["Erreur.AccesRefuse"]);
             return;
         }
-        var cleTitre = ecran.CleTexte;
 
         /* Les écrans déjà conçus sont ouverts directement ; les autres sont encore des
          * maquettes présentant leur rôle et les parties déjà disponibles. */
@@ -158,7 +157,7 @@ public partial class FenetrePrincipale : Window
             _ => new PageConstruction(ecran)
         };
         // A new page instance is built on every opening, so nothing is kept from a previous visit.
-        AfficherPage(cleTitre, page);
+        AfficherPage(ecran.CleTexte, page);
     }
 
     private void AfficherPage(string cleTitre, UserControl page)
