@@ -4,7 +4,7 @@ namespace GestionMagazine.Metier;
 ///     Rapport ≪ Achats ≫ de la recherche multicritères : le <em>filtre</em> qui borne la
 ///     recherche délimite en même temps ce rapport — synthèse par achat
 ///     (<see cref="ParAchat" />) et par produit (<see cref="ParProduit" />), dont les totaux
-///     recalculent l'en-tête d'affichage « N achats · somme » (FR19/FR20). Valeur immuable,
+///     recalculent l'en-tête d'affichage « N achats · somme ». Valeur immuable,
 ///     indépendante de l'affichage et de l'export.
 /// </summary>
 public record RapportAchats(decimal Montant, decimal Frais, List<SyntheseAchat> ParAchat,

@@ -2,7 +2,7 @@ namespace GestionMagazine.Metier;
 
 /// <summary>
 ///     Vue d'un versement enrichie de son contexte de vente, pour les états de synthèse par mode
-///     de paiement et par type (U.1) : ventes éligibles et versements de chaque client d'un
+///     de paiement et par type : ventes éligibles et versements de chaque client d'un
 ///     intervalle ramenés au mois — pour un <see cref="VersementType" />, une ligne du « cahier »
 ///     par client/mois (dont les étiquettes <see cref="Type" />, <see cref="Client" />,
 ///     <see cref="VenteNumero" />).
