@@ -124,7 +124,7 @@ public class CompteService
     public List<(string Email, DateTime BloqueJusqua)> BloquesActuels()
     {
         using var db = _contexte();
-        var depuis = DateTime.Now.AddMinutes(-10);
+        var depuis = DateTime.Now.AddMinutes(-AuthService.DureeMinutes);
         return db.Connexions.AsNoTracking()
             .Where(c => c.CreeLe > depuis && MotifsConnexion.Echecs.Contains(c.Motif) && c.CompteBlocage)
             .Select(c => c.Email).Distinct().ToList()
