@@ -233,12 +233,12 @@ public class AchatService
         // Quantities are summed per product because one purchase may list the same product on
         // several lines. Comparing totals rather than lines means rearranging lines with the same
         // total moves no stock.
-        var deltaParProduit = achat.Lignes.GroupBy(l => l.ProduitId)
+        var quantitesAvant = achat.Lignes.GroupBy(l => l.ProduitId)
             .ToDictionary(g => g.Key, g => g.Sum(l => l.Quantite));
-        var nouveauDeltaParProduit = s.Lignes.GroupBy(l => l.ProduitId)
+        var quantitesApres = s.Lignes.GroupBy(l => l.ProduitId)
             .ToDictionary(g => g.Key, g => g.Sum(l => l.Quantite));
 
-        var concernes = deltaParProduit.Keys.Union(nouveauDeltaParProduit.Keys).ToList();
+        var concernes = quantitesAvant.Keys.Union(quantitesApres.Keys).ToList();
         var produits = ChargerProduits(db, concernes);
 
         // Vérifier que l'écart de quantité ne fait pas passer le stock sous zéro (stock déjà vendu).
@@ -247,7 +247,7 @@ public class AchatService
             // Only the net change matters. For example, 5 units bought and edited down to 3
             // removes 2. With 2 in stock the result is 0 and is accepted; with 1 it would be -1
             // and is refused.
-            var delta = nouveauDeltaParProduit.GetValueOrDefault(id) - deltaParProduit.GetValueOrDefault(id);
+            var delta = quantitesApres.GetValueOrDefault(id) - quantitesAvant.GetValueOrDefault(id);
             if (produits[id].QuantiteStock + delta < 0)
                 controle.Ajouter(nameof(s.Lignes), "Erreur.StockDejaVendu", produits[id].Nom, produits[id].QuantiteStock);
         }
@@ -270,8 +270,8 @@ public class AchatService
 
         foreach (var id in concernes)
         {
-            var avant = deltaParProduit.GetValueOrDefault(id);
-            var apres = nouveauDeltaParProduit.GetValueOrDefault(id);
+            var avant = quantitesAvant.GetValueOrDefault(id);
+            var apres = quantitesApres.GetValueOrDefault(id);
             if (avant == apres) continue; // stock inchangé : pas de mouvement
 
             var produit = produits[id];
