@@ -94,7 +94,7 @@ public class RapportService
                           orderby a.DateAchat, a.Id, l.Id
                           select new { l.Quantite, l.PrixUnitaire }).ToList();
         var qte = 0;
-        var total = 0m;
+        var cump = 0m;
         foreach (var r in receptions)
         {
             var q = qte + r.Quantite;
@@ -102,10 +102,10 @@ public class RapportService
             // the new reception. Example: 10 units at 5.00, then 5 units at 8.00, gives (10×5.00 +
             // 5×8.00) / 15 = 6.00. When the cumulative quantity is zero or negative, the average
             // restarts at 0.
-            total = q > 0 ? (qte * total + r.Quantite * r.PrixUnitaire) / q : 0m;
+            cump = q > 0 ? (qte * cump + r.Quantite * r.PrixUnitaire) / q : 0m;
             qte = q;
         }
-        return Math.Round(total, 2);
+        return Math.Round(cump, 2);
     }
 
     /// <summary>Perte des ventes « échec » sur la période : somme du restant à recouvrer des
@@ -193,9 +193,9 @@ public class RapportService
         // fills in sales that have no status yet, so a contract's status always wins.
         var statuts = new FaciliteService(contexte, null).Contrats("tous", null, clientId)
             .ToDictionary(c => c.Id, c => c.Statut);
-        var facilites = db.Ventes.AsNoTracking().Where(v => v.TypeVente == "comptant" && (clientId == null || v.ClientId == clientId))
+        var clientsComptant = db.Ventes.AsNoTracking().Where(v => v.TypeVente == "comptant" && (clientId == null || v.ClientId == clientId))
             .Select(v => v.ClientId).Distinct().ToList();
-        foreach (var cid in facilites)
+        foreach (var cid in clientsComptant)
             foreach (var v in PaiementService.Allouer(db, cid).Ventes.Where(v => !statuts.ContainsKey(v.Id)))
                 statuts[v.Id] = v.MontantRestant <= 0.001m ? "solde"
                     : v.EnEchec ? "echec" : "en_cours";
