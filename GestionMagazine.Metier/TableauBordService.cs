@@ -40,7 +40,7 @@ public class TableauBordService
 
         // Payments with a null or empty mode are counted under "especes", so they still appear in
         // the breakdown by mode.
-        var parModeRaw = paiements
+        var encaisseParMode = paiements
             .GroupBy(p => string.IsNullOrEmpty(p.Mode) ? "especes" : p.Mode)
             .ToDictionary(g => g.Key, g => g.Sum(p => p.Montant));
 
@@ -51,7 +51,7 @@ public class TableauBordService
             totalVentes,
             ventes.Count(v => v.TypeVente == "comptant"),
             ventes.Count(v => v.TypeVente == "facilite"),
-            parModeRaw);
+            encaisseParMode);
     }
 
     /// <summary>Synthèse de la situation des ventes à crédit au mois courant.</summary>
@@ -61,10 +61,10 @@ public class TableauBordService
         // judged against that date.
         var service = new FaciliteService(_contexte, () => aujourdhui);
 
-        var aujourdMois = service.Echeances(aujourdhui.Year, aujourdhui.Month);
+        var echeances = service.Echeances(aujourdhui.Year, aujourdhui.Month);
 
         // A client with several late lines is counted once.
-        var clientsEnRetard = aujourdMois.Lignes
+        var clientsEnRetard = echeances.Lignes
             .Where(l => l.Statut == "retard")
             .Select(l => l.ClientId)
             .Distinct()
@@ -73,11 +73,11 @@ public class TableauBordService
         var contratsActifs = service.Contrats(null, null, null).Count(c => c.Actif);
 
         return new ResumeFacilite(
-            aujourdMois.DuMois,
-            aujourdMois.PayeMois,
-            aujourdMois.ResteMois,
+            echeances.DuMois,
+            echeances.PayeMois,
+            echeances.ResteMois,
             clientsEnRetard,
-            aujourdMois.Retards,
+            echeances.Retards,
             contratsActifs);
     }
 
@@ -133,13 +133,13 @@ public class TableauBordService
         {
             var mois = debutPremierMois.AddMonths(i);
             // The grouping is done in memory, and a month with no sales returns zeros.
-            var doMois = ventes.Where(v => v.DateVente.Year == mois.Year && v.DateVente.Month == mois.Month).ToList();
+            var ventesDuMois = ventes.Where(v => v.DateVente.Year == mois.Year && v.DateVente.Month == mois.Month).ToList();
 
             return new VentesMois(
                 mois.Year,
                 mois.Month,
-                doMois.Where(v => v.TypeVente != "facilite").Sum(v => v.MontantTotal),
-                doMois.Where(v => v.TypeVente == "facilite").Sum(v => v.MontantTotal));
+                ventesDuMois.Where(v => v.TypeVente != "facilite").Sum(v => v.MontantTotal),
+                ventesDuMois.Where(v => v.TypeVente == "facilite").Sum(v => v.MontantTotal));
         }).ToList();
     }
 
