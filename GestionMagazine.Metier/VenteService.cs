@@ -231,12 +231,12 @@ public class VenteService
         var conservees = new List<Echeance>(); decimal arrondi = 0;
         if (facilite != null)
         {
-            var paye = PaiementService.Allouer(db, v.ClientId).Vente(v.Id);
+            var etatVente = PaiementService.Allouer(db, v.ClientId).Vente(v.Id);
             // Counts the leading instalments already marked paid, in order; only this unbroken run
             // is kept, and any instalment after the first unpaid one is regenerated even if it was
             // partly covered.
-            int parc = CalculsFacilite.Etat(v.Apport, v.Echeances, paye?.MontantPaye ?? 0, 0, totalLivraison, DateTime.Today).Echeances.TakeWhile(e => e.Statut == "payee").Count();
-            conservees = v.Echeances.OrderBy(e => e.Numero).Take(parc).ToList();
+            int nbPayees = CalculsFacilite.Etat(v.Apport, v.Echeances, etatVente?.MontantPaye ?? 0, 0, totalLivraison, DateTime.Today).Echeances.TakeWhile(e => e.Statut == "payee").Count();
+            conservees = v.Echeances.OrderBy(e => e.Numero).Take(nbPayees).ToList();
             // At least one instalment is always regenerated, even when every original instalment
             // is already paid, so the new amount still due has a tranche to carry it.
             int restant = Math.Max(1, facilite.NbTranches - conservees.Count);
