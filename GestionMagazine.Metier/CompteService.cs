@@ -128,7 +128,7 @@ public class CompteService
         return db.Connexions.AsNoTracking()
             .Where(c => c.CreeLe > depuis && MotifsConnexion.Echecs.Contains(c.Motif) && c.CompteBlocage)
             .Select(c => c.Email).Distinct().ToList()
-            .Select(e => (e, _auth.FinBlocage(e))).Where(x => x.Item2 != null).Select(x => (x.e, x.Item2!.Value)).ToList();
+            .Select(e => (e, Fin: _auth.FinBlocage(e))).Where(x => x.Fin != null).Select(x => (x.e, x.Fin!.Value)).ToList();
     }
 
     /// <summary>

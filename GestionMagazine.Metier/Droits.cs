@@ -81,10 +81,10 @@ public static class Droits
 
         // A tab key is judged by Accorde; any other key is looked up among the screens this
         // account may open.
-        var souDroit = SousDroits.FirstOrDefault(s => s.Cle == cle);
-        if (souDroit is not null)
+        var sousDroit = SousDroits.FirstOrDefault(s => s.Cle == cle);
+        if (sousDroit is not null)
         {
-            return Accorde(u.ListePermissions.ToHashSet(), souDroit);
+            return Accorde(u.ListePermissions.ToHashSet(), sousDroit);
         }
         return EcransDe(u).Any(e => e.Cle == cle);
     }
