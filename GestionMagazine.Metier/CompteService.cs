@@ -124,11 +124,11 @@ public class CompteService
     public List<(string Email, DateTime BloqueJusqua)> BloquesActuels()
     {
         using var db = _contexte();
-        var depuis = DateTime.Now.AddMinutes(-10);
+        var depuis = DateTime.Now.AddMinutes(-AuthService.DureeMinutes);
         return db.Connexions.AsNoTracking()
             .Where(c => c.CreeLe > depuis && MotifsConnexion.Echecs.Contains(c.Motif) && c.CompteBlocage)
             .Select(c => c.Email).Distinct().ToList()
-            .Select(e => (e, _auth.FinBlocage(e))).Where(x => x.Item2 != null).Select(x => (x.e, x.Item2!.Value)).ToList();
+            .Select(e => (e, Fin: _auth.FinBlocage(e))).Where(x => x.Fin != null).Select(x => (x.e, x.Fin!.Value)).ToList();
     }
 
     /// <summary>
