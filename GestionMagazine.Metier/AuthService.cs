@@ -80,7 +80,7 @@ public partial class AuthService
         email = NormaliserEmail(email);
         using var db = _contexte();
 
-        // Verrou 10 + 10 (CDC §5.1.7).
+        // Verrou 10 + 10.
         var fin = FinBlocage(db, email);
         if (fin.HasValue)
         {
@@ -148,8 +148,8 @@ public partial class AuthService
         return null;
     }
 
-    /// <summary>Changement de la langue de l'utilisateur (interface bilingue, CDC §4.23).
-    /// Mémorisée sur le compte, propre à chaque utilisateur — CDC §8.9.</summary>
+    /// <summary>Changement de la langue de l'utilisateur (interface bilingue).
+    /// Mémorisée sur le compte, propre à chaque utilisateur.</summary>
     public void ChangerLangue(int utilisateurId, string langue)
     {
         using var db = _contexte();
@@ -179,7 +179,7 @@ public partial class AuthService
         using var db = _contexte();
 
         // Compté dans la base plutôt qu'en mémoire : un poste redémarré ne doit
-        // pas réarmer le compteur (CDC §5.9.1).
+        // pas réarmer le compteur.
         var depuis = _maintenant().AddMinutes(-DureeMinutes);
         // The limit covers every address together, counting reset requests from all users within
         // the last DureeMinutes.

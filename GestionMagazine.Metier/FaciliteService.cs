@@ -5,7 +5,7 @@ using Microsoft.EntityFrameworkCore;
 namespace GestionMagazine.Metier;
 
 /// <summary>
-/// Facilités de payement à la wilaya — <b>doc métier</b> §3.2 à §3.6.
+/// Facilités de payement à la wilaya.
 ///
 /// Calculs purs dans <see cref="CalculsFacilite"/>.
 /// </summary>
@@ -33,7 +33,7 @@ public class FaciliteService
     }
 
     /// <summary>
-    /// Ajoute ou modifie une option (§3.2).
+    /// Ajoute ou modifie une option.
     /// </summary>
     public Resultat EnregistrerOption(int id, int nbTranches, decimal majoration)
     {
@@ -172,11 +172,11 @@ public class FaciliteService
     }
 
     // ------------------------------------------------------------------
-    // Échéances — page « à encaisser » (§3.3)
+    // Échéances — page « à encaisser »
     // ------------------------------------------------------------------
 
     /// <summary>
-    /// Échéances du mois, plus les échéances en retard hors du mois (§3.3).
+    /// Échéances du mois, plus les échéances en retard hors du mois.
     /// </summary>
     public EcheancesMois Echeances(int annee, int mois)
     {
@@ -223,7 +223,7 @@ public class FaciliteService
     // ------------------------------------------------------------------
 
     /// <summary>
-    /// Marque l’échec : <c>EchecDate</c> + motif normalisé (§3.4).
+    /// Marque l’échec : <c>EchecDate</c> + motif normalisé.
     /// </summary>
     public Resultat MarquerEchec(int venteId, DateTime date, string motif, string? commentaire, int? utilisateurId)
     {
@@ -263,7 +263,7 @@ public class FaciliteService
     }
 
     /// <summary>
-    /// Défait un échec (correction d’erreur de saisie) (§3.4).
+    /// Défait un échec (correction d’erreur de saisie).
     /// </summary>
     public Resultat Reactiver(int venteId)
     {
@@ -300,7 +300,7 @@ public class FaciliteService
     }
 
     /// <summary>
-    /// Corrige le N° de dossier CCP du contrat (§2.4). <c>null</c> le vide si la
+    /// Corrige le N° de dossier CCP du contrat. <c>null</c> le vide si la
     /// saisie était fausse.
     /// </summary>
     public Resultat ChangerDossier(int venteId, string? dossier)

@@ -18,7 +18,7 @@ public static class ParametresMagasin
     /// <summary>Logo du magasin.</summary>
     public const string Logo = "magasin_logo";
 
-    // ----- mandat CCP « PRELEV AVIS ÉCHÉANCES » (§10.6) -----
+    // ----- mandat CCP « PRELEV AVIS ÉCHÉANCES » -----
 
     /// <summary>Numéro de CCP du CRÉANCIER (le magasin qui émet l'avis).</summary>
     public const string CcpCreancier = "ccp_creancier";

@@ -1,11 +1,11 @@
 namespace GestionMagazine.Metier;
 
 /// <summary>
-///     Rapport annuel des clients versants (cahier des charges § 8.4.8) : autant de
+///     Rapport annuel des clients versants : autant de
 ///     lignes que de couples client/vente (client sans vente → ligne marquée
 ///     COMPTE), toutes sur les 12 mois de l'année civile. Le montant mensuel d'une
 ///     ligne est la <em>somme des versements du mois</em> — le rapport additionne
-///     donc là où la fiche client (8.1.2) prend le dernier. La feuille d'un client
+///     donc là où la fiche client prend le dernier. La feuille d'un client
 ///     apparaît dès son premier versement de l'année et reste affichée ensuite,
 ///     même à zéro.
 /// </summary>
@@ -22,7 +22,7 @@ public record RapportVersementsAnnee(
     public int NbClients => Lignes.Select(l => l.ClientId).Distinct().Count();
 
     /// <summary>Lignes retenues par le filtre texte (client/CCP/vente/dossier)
-    ///     et la filtration CCP (8.5.3) — la somme se rapporte à l'ensemble visible.</summary>
+    ///     et la filtration CCP — la somme se rapporte à l'ensemble visible.</summary>
     public List<LigneVersementsAnnee> Filtrer(string texte, string ccp)
     {
         // Null text or CCP filters count as empty, so a blank filter keeps every line instead of

@@ -6,7 +6,7 @@ namespace GestionMagazine.Metier;
 
 /// <summary>
 /// Données pour la saisie/édition d'un produit : identité, prix, seuil + codes-barres
-/// rattachés (§10.1).
+/// rattachés.
 /// </summary>
 public class SaisieProduit
 {

@@ -4,7 +4,7 @@ using Microsoft.EntityFrameworkCore;
 
 namespace GestionMagazine.Metier;
 
-/// <summary>Calcul des valeurs de remplissage du mandat CCP (§10.6). Pur.</summary>
+/// <summary>Calcul des valeurs de remplissage du mandat CCP. Pur.</summary>
 public record ValeursCcp(
     string Jour,
     DateTime? Debut,
