@@ -7,7 +7,7 @@ public class Connexion
     public int? UtilisateurId { get; set; }
     public string Email { get; set; } = "";
     public string Poste { get; set; } = "";
-    public string Motif { get; set; } = MotifsConnexion.Ok;
+    public string Motif { get; set; } = "ok";
     public bool Succes { get; set; }
     /// <summary>
     /// Defaults to true, so a trace counts toward lockout unless a caller explicitly clears it.

@@ -7,7 +7,7 @@ public class MouvementStock
     public int ProduitId { get; set; }
     public Produit? Produit { get; set; }
     // achat, achat_modifie, achat_supprime, vente, vente_modifiee, vente_supprimee, ajustement
-    public string Type { get; set; } = TypesMouvement.Achat;
+    public string Type { get; set; } = "achat";
     /// <summary>
     /// Sign carries direction, so summing Quantite over a product's movements gives its net stock
     /// change.

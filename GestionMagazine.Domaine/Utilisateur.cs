@@ -6,8 +6,8 @@ public class Utilisateur
     public string Nom { get; set; } = "";
     public string Email { get; set; } = "";
     public string MotDePasse { get; set; } = "";
-    public string Role { get; set; } = Roles.Utilisateur; // admin | utilisateur
-    public string Langue { get; set; } = Langues.Arabe;      // ar | fr
+    public string Role { get; set; } = "utilisateur"; // admin | utilisateur
+    public string Langue { get; set; } = "ar";        // ar | fr
     public bool Actif { get; set; } = true;
     public DateTime CreeLe { get; set; } = DateTime.Now;
     public DateTime? DerniereConnexion { get; set; }
@@ -20,7 +20,10 @@ public class Utilisateur
     /// </summary>
     public int CodeReinitEssais { get; set; }
 
-    public bool EstAdmin => Role == Roles.Admin;
+    /// <summary>
+    /// Compares against the literal "admin", which must stay equal to Roles.Admin.
+    /// </summary>
+    public bool EstAdmin => Role == "admin";
 
     // Liste des clés de permissions accordées à cet utilisateur.
     public IReadOnlyList<string> ListePermissions =>

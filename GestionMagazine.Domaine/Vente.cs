@@ -5,7 +5,7 @@ public class Vente
     public int Id { get; set; }
     public string Numero { get; set; } = "";
     public DateTime DateVente { get; set; } = DateTime.Today;
-    public string TypeVente { get; set; } = TypesVente.Comptant; // comptant | facilite
+    public string TypeVente { get; set; } = "comptant"; // comptant | facilite
     public int ClientId { get; set; }
     public Client? Client { get; set; }
     public int? UtilisateurId { get; set; }
